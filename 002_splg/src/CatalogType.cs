@@ -1,0 +1,10 @@
+/*
+ * Names the three catalog kinds: CHOP, ICD and AD.
+ */
+namespace splg;
+
+public enum CatalogType {
+    CHOP,
+    ICD,
+    AD
+}
