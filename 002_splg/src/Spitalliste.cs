@@ -42,7 +42,7 @@ namespace splg
         // Load from single file (JSON or legacy)
         public static Spitalliste Load(string spitalliste, Bereich bereich, int year)
         {
-            return Load(new() { spitalliste }, bereich, year);
+            return Load(new List<string>() { spitalliste }, bereich, year);
         }
 
         

@@ -274,8 +274,8 @@ public class Program {
                     Environment.Exit(1);
                 }
                 // The list is registered under the release that is current at this point. The
-                // kanton field counts as true only when it is exactly "1".
-                grouper.AddSpitalliste(release, burnr, plz, standort, kanton=="1", referenz, slLAs);
+                // referenz field counts as true only when it is exactly "1".
+                grouper.AddSpitalliste(release, burnr, plz, standort, referenz=="1", kanton, slLAs);
 
                 // Builds a readable summary of the form "la|from-to,la|from-to" for the output,
                 // then drops the final comma.

@@ -31,7 +31,7 @@ public class Service
 				Dns.GetHostEntry(hostname).AddressList[0], port);
 		}
 		TcpListener tcplsn = new TcpListener(endpoint);
-		tcplsn.Start();
+		tcplsn.Start(backlog);
 		Console.Out.WriteLine(
 			"SPLG-Grouper REST-Service running on: " + endpoint);
 		while (true)
@@ -330,7 +330,7 @@ public class Service
 
 	private string hostname = "127.0.0.1";
 	private int port = 8080;
-	private int backlog;
+	private int backlog = (int)SocketOptionName.MaxConnections;
 	private Grouper grouper;
 }
 
