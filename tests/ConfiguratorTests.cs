@@ -101,15 +101,16 @@ public class ConfiguratorTests
         File.WriteAllText(Path.Combine(folder, "Spitalliste_A_2024_111_ZH.json"), Sl("ZH", Record("111", "8000", "", "ZH", false, "BP")));
         File.WriteAllText(Path.Combine(folder, "sl_A_2024_222_BE.json"), Sl("BE", Record("222", "3000", "", "BE", false, "BP")));
         File.WriteAllText(Path.Combine(folder, "A_2024_333.json"), Sl("ZH", Record("333", "8000", "", "ZH", false, "BP")));
-        string zip = Zip("sl.zip", ("Spitalliste_A_2024_444_ZH.json", Sl("ZH", Record("444", "8000", "", "ZH", false, "BP"))));
+        string zip = Zip("sl.zip", ("Spitalliste_A_2024_444_ZH.json", Sl("ZH", Record("444", "8000", "", "ZH", false, "BP"))),
+            ("Spitalliste_A_2024_666_ZH.json", Sl("ZH", Record("666", "8000", "", "ZH", false, "BP"))));
         Configurator c = Configurator.Create().WithSpitallistenDir(zip).WithSpitallistenDir(folder)
             .WithSpitalliste(Bereich.Akutsomatik, 2024, "555", "8000", "", false, "ZH", "BP");
 
         List<string> all = c.FindSpitallisten("A_2024").spitaeler;
-        Assert.Equal(new[] { "111", "222", "444", "555" }, all.Order());
-        // Zip archives load before folders, and lists given in code come last.
-        Assert.Equal(("444", "555"), (all[0], all[3]));
-        Assert.Equal(new[] { "111", "444", "555" }, c.FindSpitallisten("A_2024_ZH").spitaeler.Order());
+        Assert.Equal(new[] { "111", "222", "444", "555", "666" }, all.Order());
+        // Zip archives, every matching entry, load before folders, and lists given in code come last.
+        Assert.Equal(("444", "666", "555"), (all[0], all[1], all[4]));
+        Assert.Equal(new[] { "111", "444", "555", "666" }, c.FindSpitallisten("A_2024_ZH").spitaeler.Order());
         Assert.Empty(c.FindSpitallisten("A_2025").spitaeler);
     }
 

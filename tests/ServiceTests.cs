@@ -72,4 +72,17 @@ public class ServiceTests : IClassFixture<RunningService>
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/nothing")).StatusCode);
         Assert.Equal(HttpStatusCode.InternalServerError, await Post("/group/A_2024", "not json"));
     }
+
+    [Fact]
+    public async Task AClientThatLeavesMidRequestDoesNotStopTheService()
+    {
+        using (TcpClient gone = new("127.0.0.1", client.BaseAddress!.Port))
+        {
+            gone.GetStream().Write(Encoding.ASCII.GetBytes("POST /group/A_2024 HTTP/1.0\r\nContent-Length: 1000\r\n\r\n{"));
+            gone.LingerState = new LingerOption(true, 0);
+        }
+        Thread.Sleep(500);
+
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/version")).StatusCode);
+    }
 }

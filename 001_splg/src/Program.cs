@@ -11,7 +11,7 @@ public class Program
 		{
 			Console.Out.WriteLine(splg.Version.Get());
 		}
-		else if (cmd == "start")
+		else if (cmd == "start" && args.Length >= 4)
 		{
 			Service service = new Service(args[1], args[2], args[3]);
 			if (args.Length >= 7)
@@ -22,7 +22,7 @@ public class Program
 			}
 			service.Run();
 		}
-		else if (cmd == "help")
+		else if (cmd == "help" || cmd == "start")
 		{
 			Console.Out.WriteLine("service <cmd> [<arg> ...]");
 			Console.Out.WriteLine("  version");

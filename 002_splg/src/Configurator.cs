@@ -295,9 +295,6 @@ public class Configurator
                                     Console.Out.WriteLine(e);
                                 }
                             }
-                            // Only the first matching entry of each archive is loaded; later
-                            // matches in the same archive are ignored.
-                            break;
                         }
                     }
                 }
@@ -308,7 +305,7 @@ public class Configurator
         {
             if (Directory.Exists(sldir))
             {
-                // Unlike archives, every matching file in a folder is loaded, in the order the
+                // As in archives, every matching file in a folder is loaded, in the order the
                 // file system lists them.
                 string[] files = Directory.GetFiles(sldir);
                 foreach (string file in files)

@@ -140,7 +140,7 @@ namespace splg
                 string burnr = record.GetString("burnr");
                 string plz = record.GetString("plz", "");
                 string standort = record.GetString("location", "");
-                bool reference = record.GetBool("reference", true);
+                bool reference = record.GetBool("reference", false);
                 string kanton = record.GetString("canton");
 
                 string localKey = Key(burnr, plz, standort, kanton, reference);

@@ -209,11 +209,16 @@ public class Service
 						SendStatus(strm, 404);
 					}
 				}
+				else
+				{
+					SendStatus(strm, 405);
+				}
 			}
 			catch (Exception)
 			{
 				/* catch-all for all exceptions raised during processing */
-				SendStatus(strm, 500);
+				try { SendStatus(strm, 500); }
+				catch (IOException) { /* the client is gone */ }
 			}
 			strm.Close();
 		}
@@ -243,6 +248,7 @@ public class Service
 			case 400: SendStatus(strm, 400, "Bad Request"); break;
 			case 403: SendStatus(strm, 403, "Forbidden"); break;
 			case 404: SendStatus(strm, 404, "Not Found"); break;
+			case 405: SendStatus(strm, 405, "Method Not Allowed"); break;
 			default: SendStatus(strm, 500, "Internal Server Error"); break;
 		}
 	}
