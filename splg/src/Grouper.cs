@@ -966,17 +966,17 @@ public class Grouper
             // triggered CHOP code counts, whichever group that code matched. The first eight
             // characters of beginn form the date key, so 20240315083000 becomes 20240315.
             // Treatments with a shorter beginn or no operator list are skipped.
-            foreach (FalldatenBehandlung fb in fall.behandlungen)
+            foreach (FalldatenBehandlung behandlung in fall.behandlungen)
             {
-                if (fb.beginn == null || fb.beginn.Length < 8) continue;
-                if (!triggeredChopCodes.Contains(fb.code)) continue;
-                if (fb.operateure == null) continue;
+                if (behandlung.beginn == null || behandlung.beginn.Length < 8) continue;
+                if (!triggeredChopCodes.Contains(behandlung.code)) continue;
+                if (behandlung.operateure == null) continue;
 
-                string dateKey = fb.beginn.Substring(0, 8);
+                string dateKey = behandlung.beginn.Substring(0, 8);
                 if (!opsPerDate.ContainsKey(dateKey)) opsPerDate[dateKey] = new SortedDictionary<string, string>();
                 SortedDictionary<string, string> bucket = opsPerDate[dateKey];
 
-                foreach (FalldatenOperateur op in fb.operateure)
+                foreach (FalldatenOperateur op in behandlung.operateure)
                 {
                     // GLNs are trimmed and blank ones dropped. Within a date each GLN appears
                     // once, and zulassung 1 sticks: rows 0 then 1, or 1 then 0, both end as 1.
@@ -1339,7 +1339,7 @@ public class Grouper
         if (fall.bewegungen.Count == 1 && fall.bewegungen[0].burnr == fall.burnr) return;
         // Set once any examined code, in any stay, maps to at least one SPLG. Without it, neither
         // 12 nor 13 is recorded.
-        bool bombed = false;
+        bool codesExamined = false;
         foreach (FalldatenPatientenbewegung bewegung in fall.bewegungen)
         {
             if (bewegung.art != "1") continue; // check only Spitalaufenthalt
@@ -1366,23 +1366,23 @@ public class Grouper
                 {
                     // Amb-ext treatments and treatments whose beginn cannot be parsed are ignored.
                     if (behandlung.ambExt == "3") continue; // ambulant extern not considered
-                    DateTime? montTime = null;
+                    DateTime? behandlungBeginn = null;
                     try
                     {
-                        montTime = DateTime.ParseExact(Fill(behandlung.beginn, '0', 14), "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
+                        behandlungBeginn = DateTime.ParseExact(Fill(behandlung.beginn, '0', 14), "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
                     }
                     catch (Exception) { continue; }
 
-                    if (montTime < beginn || montTime > ende) continue; // out of range
+                    if (behandlungBeginn < beginn || behandlungBeginn > ende) continue; // out of range
                     // A treatment inside the stay is uncovered when one of its non-quer SPLGs is
                     // among the triggered LGs but the other hospital has LA for none of them.
                     // Treatments do not have to reach the primary SPLG, unlike the diagnoses and
                     // AD codes below.
                     SortedSet<String> splglgs = GetSPLGsForCodeWithoutQuer(CatalogType.CHOP, behandlung.code, fall);
-                    // Codes without any non-quer SPLG neither set bombed nor get checked.
+                    // Codes without any non-quer SPLG neither set codesExamined nor get checked.
                     if (splglgs.Count == 0) continue;
                     if (splglgs.Count == 1 && splglgs.Contains("NLG")) continue;
-                    bombed = true;
+                    codesExamined = true;
 
                     bool applicable = false;
                     foreach (String splg in splglgs)
@@ -1404,8 +1404,8 @@ public class Grouper
                     SortedSet<String> splglgs = GetSPLGsForCodeWithoutQuer(CatalogType.ICD, diagnose.code, fall);
                     if (splglgs.Count == 0) continue;
                     if (splglgs.Count == 1 && splglgs.Contains("NLG")) continue;
-                    bombed = true;
-                    // Diagnoses that do not reach the raw primary SPLG still set bombed above but
+                    codesExamined = true;
+                    // Diagnoses that do not reach the raw primary SPLG still set codesExamined above but
                     // are not checked against the other hospital.
                     if (!splglgs.Contains(result.splg_raw)) continue;
 
@@ -1438,7 +1438,7 @@ public class Grouper
                                 SortedSet<String> splglgs = GetSPLGsForCodeWithoutQuer(CatalogType.AD, adcode, fall);
                                 if (splglgs.Count == 0) continue;
                                 if (splglgs.Count == 1 && splglgs.Contains("NLG")) continue;
-                                bombed = true;
+                                codesExamined = true;
                                 if (!splglgs.Contains(result.splg_raw)) continue;
 
                                 bool applicable = false;
@@ -1470,7 +1470,7 @@ public class Grouper
                                 SortedSet<String> splglgs = GetSPLGsForCodeWithoutQuer(CatalogType.AD, adcode, fall);
                                 if (splglgs.Count == 0) continue;
                                 if (splglgs.Count == 1 && splglgs.Contains("NLG")) continue;
-                                bombed = true;
+                                codesExamined = true;
                                 if (!splglgs.Contains(result.splg_raw)) continue;
 
                                 bool applicable = false;
@@ -1502,7 +1502,7 @@ public class Grouper
                                 SortedSet<String> splglgs = GetSPLGsForCodeWithoutQuer(CatalogType.AD, adcode, fall);
                                 if (splglgs.Count == 0) continue;
                                 if (splglgs.Count == 1 && splglgs.Contains("NLG")) continue;
-                                bombed = true;
+                                codesExamined = true;
                                 if (!splglgs.Contains(result.splg_raw)) continue;
 
                                 bool applicable = false;
@@ -1534,7 +1534,7 @@ public class Grouper
                                 SortedSet<String> splglgs = GetSPLGsForCodeWithoutQuer(CatalogType.AD, adcode, fall);
                                 if (splglgs.Count == 0) continue;
                                 if (splglgs.Count == 1 && splglgs.Contains("NLG")) continue;
-                                bombed = true;
+                                codesExamined = true;
                                 if (!splglgs.Contains(result.splg_raw)) continue;
 
                                 bool applicable = false;
@@ -1566,7 +1566,7 @@ public class Grouper
                                 SortedSet<String> splglgs = GetSPLGsForCodeWithoutQuer(CatalogType.AD, adcode, fall);
                                 if (splglgs.Count == 0) continue;
                                 if (splglgs.Count == 1 && splglgs.Contains("NLG")) continue;
-                                bombed = true;
+                                codesExamined = true;
                                 if (!splglgs.Contains(result.splg_raw)) continue;
 
                                 bool applicable = false;
@@ -1598,7 +1598,7 @@ public class Grouper
                                 SortedSet<String> splglgs = GetSPLGsForCodeWithoutQuer(CatalogType.AD, adcode, fall);
                                 if (splglgs.Count == 0) continue;
                                 if (splglgs.Count == 1 && splglgs.Contains("NLG")) continue;
-                                bombed = true;
+                                codesExamined = true;
                                 if (!splglgs.Contains(result.splg_raw)) continue;
 
                                 bool applicable = false;
@@ -1629,7 +1629,7 @@ public class Grouper
         }
         // 12 and 13 record that the episodes were checked and found covered; CalculateLC uses them
         // to pass over 30 or 40.
-        if (bombed)
+        if (codesExamined)
         {
             if (hasPrimaryLA)
             {
@@ -2627,13 +2627,13 @@ public class Grouper
         // The first four characters of austritt have to equal the definition year, and an empty or
         // null austritt passes. With year 2024, austritt 20250102 gives 99.
         String defYear = year.ToString();
-        String caseYear = fall.austritt ?? "";
-        String caseYearYear = caseYear.Length >= 4 ? caseYear.Substring(0, 4) : defYear;
-        if (caseYearYear != defYear)
+        String austritt = fall.austritt ?? "";
+        String caseYear = austritt.Length >= 4 ? austritt.Substring(0, 4) : defYear;
+        if (caseYear != defYear)
         {
             result.lactrl = 99;
             lcstates[99] = new SortedSet<String>();
-            log.Add("case year " + caseYearYear + " differs from definition year " + defYear);
+            log.Add("case year " + caseYear + " differs from definition year " + defYear);
             VisualizeLC(result, lcstates);
             return;
         }
@@ -2833,13 +2833,11 @@ public class Grouper
             SortedSet<String> codes = lcstates[state];
             if (state == result.lactrl)
             {
-                string s = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0,2}: {1}  selected", state, AsString(codes));
-                log.Add(s);
+                log.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0,2}: {1}  selected", state, AsString(codes)));
             }
             else
             {
-                string s = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0,2}: {1}", state, AsString(codes));
-                log.Add(s);
+                log.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0,2}: {1}", state, AsString(codes)));
             }
         }
     }
@@ -2918,39 +2916,39 @@ public class Grouper
         {
             if (key.StartsWith("Alter"))
             {
-                int age = ParseAgeY(fall, result);
+                int wert = ParseAgeY(fall, result);
                 Code code = adcodes[key];
-                if (code.min_value <= age && age < code.max_value) set.Add(key);
+                if (code.min_value <= wert && wert < code.max_value) set.Add(key);
             }
             else if (key.StartsWith("Tage"))
             {
-                int age = ParseAgeD(fall, result);
+                int wert = ParseAgeD(fall, result);
                 Code code = adcodes[key];
-                if (code.min_value <= age && age < code.max_value) set.Add(key);
+                if (code.min_value <= wert && wert < code.max_value) set.Add(key);
             }
             else if (key.StartsWith("SSW"))
             {
-                int age = ParseSSW(fall, result);
+                int wert = ParseSSW(fall, result);
                 Code code = adcodes[key];
-                if (code.min_value <= age && age < code.max_value) set.Add(key);
+                if (code.min_value <= wert && wert < code.max_value) set.Add(key);
             }
             else if (key.StartsWith("GGW"))
             {
-                int age = ParseGGW(fall, result);
+                int wert = ParseGGW(fall, result);
                 Code code = adcodes[key];
-                if (code.min_value <= age && age < code.max_value) set.Add(key);
+                if (code.min_value <= wert && wert < code.max_value) set.Add(key);
             }
             else if (key.StartsWith("DMB"))
             {
-                int age = ParseDMB(fall, result);
+                int wert = ParseDMB(fall, result);
                 Code code = adcodes[key];
-                if (code.min_value <= age && age < code.max_value) set.Add(key);
+                if (code.min_value <= wert && wert < code.max_value) set.Add(key);
             }
             else if (key.StartsWith("Freiwilligkeit"))
             {
-                int age = ParseFreiwilligkeit(fall, result);
+                int wert = ParseFreiwilligkeit(fall, result);
                 Code code = adcodes[key];
-                if (code.min_value <= age && age < code.max_value) set.Add(key);
+                if (code.min_value <= wert && wert < code.max_value) set.Add(key);
             }
         }
         return set;
@@ -2996,13 +2994,13 @@ public class Grouper
         foreach (FalldatenBehandlung behandlung in fall.behandlungen)
         {
             if (behandlung.operateure == null) continue;
-            behandlung.operateure.Sort(delegate (FalldatenOperateur a, FalldatenOperateur c)
+            behandlung.operateure.Sort(delegate (FalldatenOperateur a, FalldatenOperateur b)
             {
-                int cmpFunk = FunktionRank(a.funktion).CompareTo(FunktionRank(c.funktion));
+                int cmpFunk = FunktionRank(a.funktion).CompareTo(FunktionRank(b.funktion));
                 if (cmpFunk != 0) return cmpFunk;
-                int cmpZul = ZulassungRank(a.zulassung).CompareTo(ZulassungRank(c.zulassung));
+                int cmpZul = ZulassungRank(a.zulassung).CompareTo(ZulassungRank(b.zulassung));
                 if (cmpZul != 0) return cmpZul;
-                return string.Compare(a.gln, c.gln, StringComparison.Ordinal);
+                return string.Compare(a.gln, b.gln, StringComparison.Ordinal);
             });
         }
     }
@@ -3152,7 +3150,7 @@ public class Grouper
                                         bool groupFail = false;
                                         // If minCodesRequired is null, the comparison is false and
                                         // this test does not fail the group.
-                                        if (System.Linq.Enumerable.Count(group.codes) < group.group?.minCodesRequired) groupFail = true;
+                                        if (group.codes.Count < group.group?.minCodesRequired) groupFail = true;
                                         if (!groupFail)
                                         {
                                             if (group.group?.mustGroup == true && group.codes.Count == 0) { fail = true; break; }
@@ -3333,9 +3331,9 @@ public class Grouper
             String rulename = code?.group?.rule?.splg?.name + "_" + code?.group?.rule?.name;
             if (!rules.ContainsKey(rulename)) { GRule grule = new(); grule.rule = code?.group?.rule; rules[rulename] = grule; }
             GRule rule = rules[rulename];
-            String gr = code?.group?.rule?.splg?.name + "_" + code?.group?.rule?.name + "_" + code?.group?.name;
-            if (!rule.groups.ContainsKey(gr)) {GGroup ggroup = new(); ggroup.group = code?.group; rule.groups[gr] = ggroup; }
-            GGroup group = rule.groups[gr];
+            String groupname = code?.group?.rule?.splg?.name + "_" + code?.group?.rule?.name + "_" + code?.group?.name;
+            if (!rule.groups.ContainsKey(groupname)) {GGroup ggroup = new(); ggroup.group = code?.group; rule.groups[groupname] = ggroup; }
+            GGroup group = rule.groups[groupname];
             String laterality = data.laterality;
             // Laterality values other than 0, 1 and 2 are stored as empty.
             if (laterality != "0" && laterality != "1" && laterality != "2") laterality = "";
@@ -3378,19 +3376,19 @@ public class Grouper
                 catch (Exception)
                 {
                     group.codes.Remove(key);
-                    if (group.codes.Count == 0) rule.groups.Remove(gr);
+                    if (group.codes.Count == 0) rule.groups.Remove(groupname);
                     if (rule.groups.Count == 0) rules.Remove(rulename);
                 }
             }
             // Operators with a GLN are appended each time the code is processed, so one code found
             // in two treatments collects both sets. An empty funktion or zulassung defaults to 1.
-            foreach (FalldatenOperateur fkop in data.operateure)
+            foreach (FalldatenOperateur op in data.operateure)
             {
-                if (fkop.gln != null && fkop.gln != "")
+                if (op.gln != null && op.gln != "")
                 {
-                    string funk = string.IsNullOrEmpty(fkop.funktion) ? "1" : fkop.funktion;
-                    string zul  = string.IsNullOrEmpty(fkop.zulassung) ? "1" : fkop.zulassung;
-                    cd?.operateure.Add(new Operateur(fkop.gln.Trim(), funk.Trim(), zul.Trim()));
+                    string funk = string.IsNullOrEmpty(op.funktion) ? "1" : op.funktion;
+                    string zul  = string.IsNullOrEmpty(op.zulassung) ? "1" : op.zulassung;
+                    cd?.operateure.Add(new Operateur(op.gln.Trim(), funk.Trim(), zul.Trim()));
                 }
             }
         }
