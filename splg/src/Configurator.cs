@@ -521,7 +521,6 @@ public class Configurator
     private int GetDefVersion(string filename)
     {
         string basename = Path.GetFileNameWithoutExtension(filename);
-        string ext = Path.GetExtension(filename);
         if (basename.StartsWith("splg_"))
         {
             basename = basename.Substring("splg_".Length);
@@ -533,7 +532,7 @@ public class Configurator
 
         string[] parts = basename.Split('_');
         int? isversion = ParseIntOptional(parts[2]);
-        return isversion == null ? 0 : isversion.Value; // realy makes no sense, it has to be a number by here
+        return isversion == null ? 0 : isversion.Value; // it has to be a number by here
         
     }
     public virtual SplgDefinition FindDefinition(Bereich bereich, int year, String suffix)
@@ -626,10 +625,9 @@ public class Configurator
         {
             // Returns null instead of throwing for text that is not an int, such as "x" or a value
             // beyond int range.
-            int v = int.Parse(s);
-            return v;
+            return int.Parse(s);
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return null;
         }

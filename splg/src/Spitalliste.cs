@@ -205,11 +205,11 @@ namespace splg
             // The file name supplies the year. "SpitallisteXY_20240101.dat" gives year 2024 from
             // the first four characters of the date part. Without a match, bereich and year keep
             // their earlier values.
-            var regex = Regex.Match(file, @"Spitalliste(..)_([0-9.]+)\.dat", RegexOptions.IgnoreCase);
-            if (regex.Success)
+            var match = Regex.Match(file, @"Spitalliste(..)_([0-9.]+)\.dat", RegexOptions.IgnoreCase);
+            if (match.Success)
             {
                 bereich = Bereich.Akutsomatik;
-                string datum = regex.Groups[2].Value;
+                string datum = match.Groups[2].Value;
                 year = int.Parse(datum[..4]);
             }
 
@@ -218,65 +218,65 @@ namespace splg
             string? line = sr.ReadLine();
             while (line != null)
             {
-                line = line?.Trim();
+                line = line.Trim();
                 if (line != "")
                 {
                     // Each non-empty line needs at least four fields: burnr; plz[-zusatz];
                     // reference flag; canton. Every field after these names one service group.
-                    string[]? items = line?.Split(';');
-                    string burnr = items?[0] ?? "";
-                    string plz = items?[1] ?? "";
+                    string[] items = line.Split(';');
+                    string burnr = items[0];
+                    string plz = items[1];
                     string plz_zusatz = "";
                     // A plz such as "8000-2" is split into plz "8000" and zusatz "2". The zusatz
                     // then takes the site's place in the key.
                     if (plz.IndexOf('-') != -1)
                     {
-                        string[] temp = plz.Split('-');
-                        plz = temp[0];
-                        plz_zusatz = temp[1];
+                        string[] plzParts = plz.Split('-');
+                        plz = plzParts[0];
+                        plz_zusatz = plzParts[1];
                     }
                     // Only the exact text "1" marks a reference list; any other value makes it
                     // local.
-                    bool reference = items?[2] == "1";
-                    string kanton = items?[3] ?? "";
+                    bool reference = items[2] == "1";
+                    string kanton = items[3];
 
                     List<LA> localSplgs = [];
-                    for (int i = 4; i < items?.Length; i++)
+                    for (int i = 4; i < items.Length; i++)
                     {
                         string splg = items[i];
-                        LA? sl = null;
+                        LA? la = null;
                         // An entry such as "X-0103-3006" gives group X, valid from 01.03 to 30.06
                         // of the year. A date part that is not exactly four characters long leaves
                         // the date set by the LA constructor unchanged.
                         if (splg.IndexOf('-') != -1)
                         {
-                            string[] temp = splg.Split('-');
-                            splg = temp[0];
-                            sl = new(splg, year);
-                            if (temp.Length > 1)
+                            string[] splgParts = splg.Split('-');
+                            splg = splgParts[0];
+                            la = new(splg, year);
+                            if (splgParts.Length > 1)
                             {
-                                string temp2 = temp[1];
-                                if (temp2.Length == 4)
+                                string date = splgParts[1];
+                                if (date.Length == 4)
                                 {
-                                    temp2 = temp2[..2] + "." + temp2[2..] + "." + year;
-                                    sl.validFrom = DateOnly.ParseExact(temp2, "dd.MM.yyyy");
+                                    date = date[..2] + "." + date[2..] + "." + year;
+                                    la.validFrom = DateOnly.ParseExact(date, "dd.MM.yyyy");
                                 }
                             }
-                            if (temp.Length > 2)
+                            if (splgParts.Length > 2)
                             {
-                                string temp2 = temp[2];
-                                if (temp2.Length == 4)
+                                string date = splgParts[2];
+                                if (date.Length == 4)
                                 {
-                                    temp2 = temp2[..2] + "." + temp2[2..] + "." + year;
-                                    sl.validTo = DateOnly.ParseExact(temp2, "dd.MM.yyyy");
+                                    date = date[..2] + "." + date[2..] + "." + year;
+                                    la.validTo = DateOnly.ParseExact(date, "dd.MM.yyyy");
                                 }
                             }
                         }
                         else
                         {
-                            sl = new(splg, year);
+                            la = new(splg, year);
                         }
-                        localSplgs.Add(sl);
+                        localSplgs.Add(la);
                     }
 
                     // Unlike FromJSON, the local entry is written before the reference entry. The
@@ -410,9 +410,9 @@ namespace splg
             }
 
             List<LA> splgs = las[key];
-            foreach (LA sl in splgs)
+            foreach (LA la in splgs)
             {
-                if (sl.splg == splg && sl.IsValid(date))
+                if (la.splg == splg && la.IsValid(date))
                 {
                     return true;
                 }
@@ -424,9 +424,9 @@ namespace splg
             {
                 splg = "BP";
             }
-            foreach (LA sl in splgs)
+            foreach (LA la in splgs)
             {
-                if (sl.splg == splg && sl.IsValid(date))
+                if (la.splg == splg && la.IsValid(date))
                 {
                     return true;
                 }

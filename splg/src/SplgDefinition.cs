@@ -132,17 +132,15 @@ namespace splg
         // Get all SPLGs sorted by sort order
         public List<SPLG> GetSortedSPLGs()
         {
-            List<SPLG> l = GetAllSPLGs();
             // Uses OrderBy, a stable sort, so groups with equal sort values (999 when missing)
             // keep their index order.
-            return [.. l.OrderBy(x => x.sort)];
+            return [.. GetAllSPLGs().OrderBy(x => x.sort)];
         }
 
         // Get SPLGs sorted by priority
         public List<SPLG> GetPrioritizedSPLGs()
         {
-            List<SPLG> l = GetAllSPLGs();
-            return [.. l.OrderBy(x => x.priority)];
+            return [.. GetAllSPLGs().OrderBy(x => x.priority)];
         }
 
         public List<string> GetSPLGNames()
@@ -150,8 +148,7 @@ namespace splg
             // "BP" always comes first. Other display values follow in sort order, skipping "BP" so
             // it appears only once; repeated display values from different groups are kept.
             List<string> splgNames = ["BP"];
-            List<SPLG> temp = GetSortedSPLGs();
-            foreach (SPLG s in temp)
+            foreach (SPLG s in GetSortedSPLGs())
             {
                 if (s.display != "BP")
                 {
@@ -166,19 +163,19 @@ namespace splg
         {
             // One label per block in the dictionary's enumeration order. Only "fr" selects French;
             // any other language gives German.
-            List<string> temp = [];
+            List<string> labels = [];
             foreach (SPLB splb in splbs.Values)
             {
                 if (language == "fr")
                 {
-                    temp.Add(splb.labelFR);
+                    labels.Add(splb.labelFR);
                 }
                 else
                 {
-                    temp.Add(splb.labelDE);
+                    labels.Add(splb.labelDE);
                 }
             }
-            return temp;
+            return labels;
         }
 
         public override string ToString()
@@ -544,15 +541,15 @@ namespace splg
                 // For "X.5.10" the range is 5 to 10. For "X.5" it is 5 to 6, since max is min + 1.
                 // A name without a dot throws IndexOutOfRangeException, and a non-numeric part
                 // throws FormatException.
-                string[] temp = code.name.Split('.');
-                if (temp.Length >= 3)
+                string[] parts = code.name.Split('.');
+                if (parts.Length >= 3)
                 {
-                    code.min_value = int.Parse(temp[1]);
-                    code.max_value = int.Parse(temp[2]);
+                    code.min_value = int.Parse(parts[1]);
+                    code.max_value = int.Parse(parts[2]);
                 }
                 else
                 {
-                    code.min_value = int.Parse(temp[1]);
+                    code.min_value = int.Parse(parts[1]);
                     code.max_value = code.min_value + 1;
                 }
             }

@@ -7,8 +7,6 @@
  * absent fields leave no line, and Join and List flatten field groups into single lines.
  */
 using System.Globalization;
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace splg;
@@ -27,7 +25,7 @@ public class Testcase {
             var b = new StringWriter();
             PrintInfos(b, falldaten, result, release, kantonsoverride, null, null, null,
                     null, customslsraw, las, log);
-            return b.ToString() ?? "";
+            return b.ToString();
         } catch (IOException) {
             return "";
         }
@@ -182,14 +180,14 @@ public class Testcase {
     /// Maps list-state codes to German labels; only 1, 2, 3 and 9 have text.
     /// </summary>
     private static string SlstText(int slst) {
-        switch (slst) {
-            case 1:
+        switch ((ListState)slst) {
+            case ListState.LOCAL_LIST_EXISTS:
                 return "Liste des Standortkantons";
-            case 2:
+            case ListState.FOREIGN_LIST_EXISTS:
                 return "Liste des Wohnkantons";
-            case 3:
+            case ListState.REFERENCE_LIST_EXISTS:
                 return "Referenzliste des Standortkantons";
-            case 9:
+            case ListState.NO_LIST_EXISTS:
                 return "Keine Liste gefunden";
             default:
                 return "";

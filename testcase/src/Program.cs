@@ -180,7 +180,7 @@ public class Program {
                 if (parts.Length>1) seitigkeit = parts[1];
                 string zusatz = "";
                 if (parts.Length>2) zusatz = parts[2];
-                AddD(falldaten, code, seitigkeit, zusatz);
+                AddDiagnose(falldaten, code, seitigkeit, zusatz);
             } else if (arg == "behandlung") {
                 string[] parts = input[++i].Split(",");
                 string code = parts[0];
@@ -190,7 +190,7 @@ public class Program {
                 if (parts.Length>2) beginn = parts[2];
                 string ambext = "";
                 if (parts.Length>3) ambext = parts[3];
-                AddB(falldaten, code, seitigkeit, beginn, ambext);
+                AddBehandlung(falldaten, code, seitigkeit, beginn, ambext);
             } else if (arg == "op") {
                 // All three fields are required. Fewer fields throw IndexOutOfRangeException,
                 // which is not caught.
@@ -219,33 +219,33 @@ public class Program {
 
                 var slLAs = new List<LA>();
                 for (int j=6; j<parts.Length; j++) {
-                    string[] laStuff = parts[j].Split(":");
-                    string la = laStuff[0];
+                    string[] laParts = parts[j].Split(":");
+                    string la = laParts[0];
                     string validFromString = "01.01.";
                     string validToString = "31.12.";
-                    if (laStuff.Length > 1) {
+                    if (laParts.Length > 1) {
                         // An empty from field, as in "x::ddMM", keeps the start-of-year default
                         // while still allowing a to value.
-                        if (laStuff[1] == "") {
+                        if (laParts[1] == "") {
                             validFromString = "01.01.";
-                        } else if (laStuff[1].Length == 4) {
-                            string tag = laStuff[1].Substring(0,2);
-                            string monat = laStuff[1].Substring(2);
+                        } else if (laParts[1].Length == 4) {
+                            string tag = laParts[1].Substring(0,2);
+                            string monat = laParts[1].Substring(2);
                             validFromString = tag +"."+ monat +".";
                         } else {
-                            validFromString = laStuff[1];
+                            validFromString = laParts[1];
                             if (!validFromString.EndsWith(".")) validFromString += ".";
                         }
                     }
-                    if (laStuff.Length > 2) {
-                        if (laStuff[2] == "") {
+                    if (laParts.Length > 2) {
+                        if (laParts[2] == "") {
                             validToString = "31.12.";
-                        } else if (laStuff[2].Length == 4) {
-                            string tag = laStuff[2].Substring(0,2);
-                            string monat = laStuff[2].Substring(2);
+                        } else if (laParts[2].Length == 4) {
+                            string tag = laParts[2].Substring(0,2);
+                            string monat = laParts[2].Substring(2);
                             validToString = tag +"."+ monat +".";
                         } else {
-                            validToString = laStuff[2];
+                            validToString = laParts[2];
                             if (!validToString.EndsWith(".")) validToString += ".";
                         }
                     }
@@ -279,17 +279,17 @@ public class Program {
 
                 // Builds a readable summary of the form "la|from-to,la|from-to" for the output,
                 // then drops the final comma.
-                var slLAStuff = new StringBuilder();
-                foreach (var sllas in slLAs) {
-                    slLAStuff.Append(sllas.splg);
-                    slLAStuff.Append('|');
-                    slLAStuff.Append(sllas.validFrom.ToString("dd.MM.yyyy"));
-                    slLAStuff.Append('-');
-                    slLAStuff.Append(sllas.validTo.ToString("dd.MM.yyy"));
-                    slLAStuff.Append(',');
+                var slLASummary = new StringBuilder();
+                foreach (var la in slLAs) {
+                    slLASummary.Append(la.splg);
+                    slLASummary.Append('|');
+                    slLASummary.Append(la.validFrom.ToString("dd.MM.yyyy"));
+                    slLASummary.Append('-');
+                    slLASummary.Append(la.validTo.ToString("dd.MM.yyy"));
+                    slLASummary.Append(',');
                 }
-                if (slLAStuff.ToString().EndsWith(','))slLAStuff.Length--;
-                slSettings.Add(release +","+ burnr +","+ plz +","+ standort +","+ kanton +","+ referenz +": "+ slLAStuff.ToString());
+                if (slLASummary.ToString().EndsWith(','))slLASummary.Length--;
+                slSettings.Add(release +","+ burnr +","+ plz +","+ standort +","+ kanton +","+ referenz +": "+ slLASummary.ToString());
                 // The raw value is kept as well, so the output can show both the parsed form and
                 // what was typed.
                 slInputLines.Add(value);
@@ -343,7 +343,7 @@ public class Program {
     /// Empty seitigkeit and zusatz are stored as empty strings, not null. Diagnoses keep the order
     /// in which they were given.
     /// </summary>
-    static private void AddD(Falldaten falldaten, string code, string seitigkeit, string zusatz) {
+    static private void AddDiagnose(Falldaten falldaten, string code, string seitigkeit, string zusatz) {
         var diagnose = new FalldatenDiagnose();
         diagnose.code = code;
         diagnose.seitigkeit = seitigkeit;
@@ -355,7 +355,7 @@ public class Program {
     /// Fields that were not given arrive as empty strings. The order of treatments matters, because
     /// op attaches to the last one.
     /// </summary>
-    static private void AddB(Falldaten falldaten, string code, string seitigkeit, string beginn, string ambext) {
+    static private void AddBehandlung(Falldaten falldaten, string code, string seitigkeit, string beginn, string ambext) {
         var behandlung = new FalldatenBehandlung();
         behandlung.code = code;
         behandlung.seitigkeit = seitigkeit;

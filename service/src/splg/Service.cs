@@ -320,17 +320,17 @@ public class Service
 	private string Kv(string key, List<string> value)
 	{
 		StringBuilder sb = new StringBuilder();
-		_ = sb.Append("\"").Append(key).Append("\": [");
+		sb.Append("\"").Append(key).Append("\": [");
 		if (value.Count > 0)
 		{
 			for (int i = 0; i < value.Count - 1; i++)
 			{
 				string v = value[i];
-				_ = sb.Append("\"").Append(v).Append("\", ");
+				sb.Append("\"").Append(v).Append("\", ");
 			}
-			_ = sb.Append("\"").Append(value[value.Count - 1]).Append("\"");
+			sb.Append("\"").Append(value[value.Count - 1]).Append("\"");
 		}
-		_ = sb.Append("]");
+		sb.Append("]");
 		return sb.ToString();
 	}
 
