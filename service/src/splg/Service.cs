@@ -40,9 +40,9 @@ public class Service
 			try
 			{
 				/* parse http request */
-				string[] lp = ReadLine(strm).Split(" ");
-				string reqmethod = lp[0];
-				string requrl = lp[1];
+				string[] requestLine = ReadLine(strm).Split(" ");
+				string reqmethod = requestLine[0];
+				string requrl = requestLine[1];
 				Dictionary<string, string> reqparams =
 					new Dictionary<string, string>();
 				string ln = ReadLine(strm);
